@@ -40,6 +40,12 @@ static class Game
 		return spawned.GetBody();
 	}
 	internal static CharacterBody Enemy(Vector3 at, bool ai = false) => Summon("BeetleMaster", at, TeamIndex.Monster, ai);
+	internal static CharacterBody Tough(CharacterBody body)
+	{
+		body.baseMaxHealth = 1e6f;
+		body.RecalculateStats();
+		return body;
+	}
 
 	internal static void Aim(Vector3 point) => Player.inputBank.aimDirection = (point - Player.corePosition).normalized;
 	internal static void Press(SkillSlot slot)

@@ -124,7 +124,7 @@ public sealed class SkillTests : RunTest
 		Game.Hit(Game.Player, enemy, 10);
 		var paid = run.player.money - 1000;
 		Assert.Equal(health - 20, enemy.healthComponent.health, 2);
-		enemy.healthComponent.health = 1e6f;
+		Game.Tough(enemy);
 		for (var i = 0; i < 60; i++) Game.Hit(Game.Player, enemy, 0.01f);
 		Assert.InRange(run.player.money - 1000 - paid, 1u, 20u);
 		Loop.Frame();
