@@ -299,10 +299,18 @@ namespace UnityEngine
             set => localRotation = parent ? Quaternion.Inverse(parent.rotation) * value : value;
         }
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
+        public Vector3 TransformPoint(Vector3 p) => TransformVector(p) + (parent ? parent.TransformPoint(localPosition) : localPosition);
+        public Vector3 InverseTransformPoint(Vector3 p) => InverseTransformVector(p - position);
+        public Vector3 TransformVector(Vector3 v)
+        {
+            var local = localRotation * Vector3.Scale(localScale, v);
+            return parent ? parent.TransformVector(local) : local;
+        }
+        public Vector3 InverseTransformVector(Vector3 v)
+        {
+            var local = Quaternion.Inverse(localRotation) * (parent ? parent.InverseTransformVector(v) : v);
+            return new Vector3(local.x / localScale.x, local.y / localScale.y, local.z / localScale.z);
+        }
         public Vector3 TransformDirection(Vector3 v) => rotation * v;
         public Transform Find(string childName) => children.FirstOrDefault(c => c.name == childName);
     }
@@ -331,24 +339,34 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 
-        static int Order(Behaviour b) => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
-        static Behaviour[] Live() => objects.Where(o => o && o.activeInHierarchy)
-            .SelectMany(o => o.components.OfType<Behaviour>()).Where(b => b.enabled)
-            .OrderBy(Order).ThenBy(b => b.GetInstanceID()).ToArray();
-
-        static void Send(string message)
+        static readonly Dictionary<Type, int> orders = new();
+        static int Order(Behaviour b)
         {
-            foreach (var b in Live()) if (b && b.isActiveAndEnabled) Call(b, message);
+            var type = b.GetType();
+            if (!orders.TryGetValue(type, out var order)) orders[type] = order = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            return order;
+        }
+        static Behaviour[] Live()
+        {
+            var live = new List<Behaviour>();
+            void Collect(Transform t)
+            {
+                if (!t.gameObject.activeSelf) return;
+                foreach (var c in t.gameObject.components) if (c is Behaviour b && b.enabled) live.Add(b);
+                foreach (var child in t.children) Collect(child);
+            }
+            foreach (var o in objects) if (!o.asset && !o.transform.parent) Collect(o.transform);
+            return live.OrderBy(Order).ThenBy(b => b.GetInstanceID()).ToArray();
         }
 
         public static void Frame()
         {
-            foreach (var b in Live()) if (b && !b.started) { b.started = true; Call(b, "Start"); }
+            var live = Live();
+            foreach (var b in live) if (b && !b.started) { b.started = true; Call(b, "Start"); }
             Time.fixedTime += Time.fixedDeltaTime;
             Time.time = Time.fixedTime;
-            Send("FixedUpdate");
-            Send("Update");
-            Send("LateUpdate");
+            foreach (var message in new[] { "FixedUpdate", "Update", "LateUpdate" })
+                foreach (var b in live) if (b && b.isActiveAndEnabled) Call(b, message);
             Camera.Render();
             FlushDestroys();
         }

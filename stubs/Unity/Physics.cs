@@ -83,7 +83,7 @@ namespace UnityEngine
     public static class Physics
     {
         static Collider[] Colliders(int layerMask, QueryTriggerInteraction triggers) => Loop.objects
-            .Where(o => o && o.activeInHierarchy && (layerMask & 1 << o.layer) != 0)
+            .Where(o => (layerMask & 1 << o.layer) != 0 && o.activeInHierarchy)
             .SelectMany(o => o.GetComponents<Collider>())
             .Where(c => c.enabled && (!c.isTrigger || triggers == QueryTriggerInteraction.Collide)).ToArray();
 
