@@ -126,6 +126,21 @@ public sealed class CrewTests : RunTest
 	}
 
 	[Fact]
+	public void GoonHitsOnAShakedownMarkPayTony()
+	{
+		var run = Game.Start("1100");
+		Loop.Run(1);
+		var enemy = Game.Tough(Game.Enemy(new Vector3(0, 0, 10)));
+		Game.Aim(enemy.corePosition);
+		Game.Press(SkillSlot.Secondary);
+		var goon = Body(Crew(run)[2]);
+		var money = run.player.money;
+		for (var i = 0; i < 60; i++) Game.Hit(goon, enemy, 0.01f);
+		Assert.InRange(run.player.money - money, 1u, 20u);
+		Assert.Equal(0u, Crew(run)[2].money);
+	}
+
+	[Fact]
 	public void CrewLeavesWithMadeMenOrItsOwner()
 	{
 		var run = Game.Start("1000");

@@ -181,4 +181,37 @@ public class CrewLedgerTests
         var missing = snapshot.MissingFrom(item => current.TryGetValue(item, out var n) ? n : 0);
         Assert.Equal(new Dictionary<int, int> { [1] = 2, [3] = 1 }, missing.ToDictionary(p => p.Key, p => p.Value));
     }
+
+    [Theory]
+    [InlineData(true, true, true, 0, 0, 0, 0)]
+    [InlineData(true, true, true, 2, 1, 1, 1)]
+    [InlineData(false, true, true, 0, 3, 3, 1)]
+    [InlineData(false, false, true, 9, 9, 5, 2)]
+    [InlineData(false, false, false, 0, 0, 0, -1)]
+    public void CopiesGoToTheEligibleRoleWithFewestItems(bool utility, bool healing, bool damage, int paulie, int silvio, int christopher, int role)
+        => Assert.Equal(role, ReworkBalance.ChooseRole(utility, healing, damage, paulie, silvio, christopher));
+
+    [Fact]
+    public void ScrapRarityAndInheritanceFollowTheirThresholds()
+    {
+        Assert.Equal(new[] { 0, 1, 1, 2, 3 }, new[] { 0.79f, 0.8f, 0.95f, 0.96f, 0.99f }.Select(ReworkBalance.ScrapRarity));
+        Assert.Equal(10f, ReworkBalance.Inherit(130, 100));
+        Assert.Equal(0f, ReworkBalance.Inherit(90, 100));
+    }
+
+    [Fact]
+    public void VoiceGateKeepsOneLineAtATimeAndItsCooldowns()
+    {
+        var gate = new VoiceGate();
+        gate.Started(10, 3);
+        Assert.False(gate.Free(13.4f));
+        Assert.True(gate.Free(13.5f));
+        gate.Started(20, 3, goon: true);
+        Assert.False(gate.Free(23.9f));
+        Assert.True(gate.Free(24));
+        gate.DamageStarted(1, 24);
+        gate.AbilityStarted(1, 24);
+        Assert.False(gate.DamageReady(1, 43.9f) || gate.AbilityReady(1, 33.9f));
+        Assert.True(gate.DamageReady(1, 44) && gate.AbilityReady(1, 34) && gate.DamageReady(2, 24));
+    }
 }

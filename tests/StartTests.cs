@@ -31,6 +31,7 @@ public sealed class StartTests : RunTest
 		Assert.Equal(13, GameAssets.states.Length);
 		var families = tony.bodyPrefab.GetComponent<SkillLocator>();
 		Assert.Equal(new[] { 2, 2, 1, 2 }, new[] { families.primary, families.secondary, families.utility, families.special }.Select(s => s.skillFamily.variants.Length));
+		Assert.All(new[] { families.primary, families.secondary, families.utility, families.special }, s => Assert.Contains(s.skillFamily, GameAssets.families));
 		Assert.All(families.primary.skillFamily.variants, v => Assert.Contains(v.skillDef, GameAssets.skills));
 		Assert.Equal("Tony Soprano", Language.GetString("TONY_NAME"));
 		Assert.Equal("The Bing's Hospitality", Language.GetString("GOON_HOSPITALITY"));

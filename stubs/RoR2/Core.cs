@@ -182,7 +182,6 @@ namespace RoR2
     {
         internal static GameObject[] bodies = Array.Empty<GameObject>();
         public static BodyIndex FindBodyIndex(GameObject prefab) => (BodyIndex)Array.IndexOf(bodies, prefab);
-        public static GameObject GetBodyPrefab(BodyIndex index) => index >= 0 && (int)index < bodies.Length ? bodies[(int)index] : null;
         public static GameObject FindBodyPrefab(string name) => bodies.FirstOrDefault(b => b.name == name);
     }
 

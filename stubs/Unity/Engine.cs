@@ -28,8 +28,7 @@ namespace UnityEngine
     {
         /// <summary>Every line the game would write to its log; the stand-in also prints it.</summary>
         public static readonly List<string> Lines = new();
-        public static event Action<string> Logged;
-        public static void Write(string line) { Lines.Add(line); Console.WriteLine(line); Logged?.Invoke(line); }
+        public static void Write(string line) { Lines.Add(line); Console.WriteLine(line); }
         public static void Log(object message) => Write(message?.ToString());
         public static void LogWarning(object message) => Write(message?.ToString());
         public static void LogError(object message) => Write(message?.ToString());
@@ -77,7 +76,6 @@ namespace UnityEngine
         public void SetTexture(string property, Texture value) => properties[property] = value;
         public void SetColor(string property, Color value) => properties[property] = value;
         public void SetFloat(string property, float value) => properties[property] = value;
-        public Texture GetTexture(string property) => properties.TryGetValue(property, out var v) ? v as Texture : null;
         internal override UnityEngine.Object CloneObject(Dictionary<UnityEngine.Object, UnityEngine.Object> map) => new Material(this);
     }
 
@@ -176,7 +174,6 @@ namespace UnityEngine.Networking
         readonly BinaryWriter writer;
         public NetworkWriter() { writer = new BinaryWriter(stream); }
         public void Write(int value) => writer.Write(value);
-        public void Write(float value) => writer.Write(value);
         public void Write(Vector3 value) { writer.Write(value.x); writer.Write(value.y); writer.Write(value.z); }
         public byte[] ToArray() { writer.Flush(); return stream.ToArray(); }
     }
@@ -186,7 +183,6 @@ namespace UnityEngine.Networking
         readonly BinaryReader reader;
         public NetworkReader(byte[] data) { reader = new BinaryReader(new MemoryStream(data)); }
         public int ReadInt32() => reader.ReadInt32();
-        public float ReadSingle() => reader.ReadSingle();
         public Vector3 ReadVector3() => new(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine
         public static float Clamp01(float v) => Clamp(v, 0, 1);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float Sqrt(float v) => (float)Math.Sqrt(v);
-        public static float Abs(float v) => Math.Abs(v);
     }
 
     [Serializable]
@@ -40,7 +39,6 @@ namespace UnityEngine
         public void Normalize() => this = normalized;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static float Angle(Vector3 a, Vector3 b)
         {
             var d = Mathf.Sqrt(a.sqrMagnitude * b.sqrMagnitude);

@@ -276,8 +276,6 @@ namespace UnityEngine
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
         public Transform root => parent ? parent.root : this;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
             var position = this.position; var rotation = this.rotation;
@@ -311,7 +309,6 @@ namespace UnityEngine
             var local = Quaternion.Inverse(localRotation) * (parent ? parent.InverseTransformVector(v) : v);
             return new Vector3(local.x / localScale.x, local.y / localScale.y, local.z / localScale.z);
         }
-        public Vector3 TransformDirection(Vector3 v) => rotation * v;
         public Transform Find(string childName) => children.FirstOrDefault(c => c.name == childName);
     }
 
