@@ -34,7 +34,7 @@ static class Game
 
 	internal static CharacterBody Summon(string master, Vector3 at, TeamIndex team = TeamIndex.Monster, bool ai = false)
 	{
-		var prefab = GameAssets.masters.Select(m => m.prefab).Single(p => p.name == master);
+		var prefab = GameAssets.masters.Single(p => p.name == master);
 		var spawned = new MasterSummon { masterPrefab = prefab, position = at, rotation = Quaternion.identity, teamIndexOverride = team }.Perform();
 		spawned.GetComponent<RoR2.CharacterAI.BaseAI>().enabled = ai;
 		return spawned.GetBody();

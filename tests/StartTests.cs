@@ -26,7 +26,7 @@ public sealed class StartTests : RunTest
 		foreach (var name in new[] { "TonySopranoBody", "SopranoPaulieBody", "SopranoSilvioBody", "SopranoChristopherBody" })
 			Assert.True(BodyCatalog.FindBodyPrefab(name));
 		foreach (var name in new[] { "TonySopranoMonsterMaster", "SopranoPaulieMaster", "SopranoSilvioMaster", "SopranoChristopherMaster" })
-			Assert.Contains(GameAssets.masters, m => m.prefab.name == name);
+			Assert.Contains(GameAssets.masters, m => m.name == name);
 		Assert.Equal(6, GameAssets.buffs.Count(b => b.name.StartsWith("Soprano")));
 		Assert.Equal(13, GameAssets.states.Length);
 		var families = tony.bodyPrefab.GetComponent<SkillLocator>();

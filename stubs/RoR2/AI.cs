@@ -10,10 +10,10 @@ namespace RoR2.CharacterAI
 {
     public sealed class AISkillDriver : MonoBehaviour
     {
-        public enum TargetType { CurrentEnemy, NearestFriendlyInSkillRange, CurrentLeader, Custom }
-        public enum AimType { None, MoveDirection, AtMoveTarget, AtCurrentEnemy, AtCurrentLeader }
-        public enum MovementType { Stop, ChaseMoveTarget, StrafeMovetarget, FleeMoveTarget }
-        public enum ButtonPressType { Hold, Abstain, TapContinuous }
+        public enum TargetType { CurrentEnemy, CurrentLeader }
+        public enum AimType { None, MoveDirection, AtMoveTarget }
+        public enum MovementType { Stop, ChaseMoveTarget }
+        public enum ButtonPressType { Hold, Abstain }
         public string customName;
         public SkillSlot skillSlot = SkillSlot.None;
         public bool requireSkillReady, selectionRequiresTargetLoS, selectionRequiresAimTarget, activationRequiresTargetLoS,
@@ -51,7 +51,6 @@ namespace RoR2.CharacterAI
         public SerializableEntityStateType scanState;
         public AISkillDriver selectedDriver { get; private set; }
         float driverTimer;
-        bool tap;
 
         public CharacterMaster master => GetComponent<CharacterMaster>();
         public CharacterBody body => master ? master.GetBody() : null;
@@ -97,13 +96,7 @@ namespace RoR2.CharacterAI
         }
 
         Target MoveTarget(AISkillDriver d) => d.moveTargetType == AISkillDriver.TargetType.CurrentLeader ? leader : currentEnemy;
-        Target AimTarget(AISkillDriver d) => d.aimType switch
-        {
-            AISkillDriver.AimType.AtMoveTarget => MoveTarget(d),
-            AISkillDriver.AimType.AtCurrentEnemy => currentEnemy,
-            AISkillDriver.AimType.AtCurrentLeader => leader,
-            _ => null
-        };
+        Target AimTarget(AISkillDriver d) => d.aimType == AISkillDriver.AimType.AtMoveTarget ? MoveTarget(d) : null;
 
         /// <summary>In order: a ready skill, the times selected, the health fraction, an aim target, the distance (none counts as infinite), line of sight.</summary>
         bool Selectable(AISkillDriver d, CharacterBody self)
@@ -128,20 +121,13 @@ namespace RoR2.CharacterAI
             var aim = d ? AimTarget(d)?.Position : null;
             var toMove = move.HasValue ? move.Value - self.corePosition : Vector3.zero;
             toMove.y = 0;
-            input.moveVector = !d || !move.HasValue || toMove.sqrMagnitude < 1 ? Vector3.zero : d.movementType switch
-            {
-                AISkillDriver.MovementType.ChaseMoveTarget => toMove.normalized,
-                AISkillDriver.MovementType.FleeMoveTarget => -toMove.normalized,
-                AISkillDriver.MovementType.StrafeMovetarget => Vector3.Cross(Vector3.up, toMove).normalized,
-                _ => Vector3.zero
-            };
+            input.moveVector = d && move.HasValue && toMove.sqrMagnitude >= 1 && d.movementType == AISkillDriver.MovementType.ChaseMoveTarget ? toMove.normalized : Vector3.zero;
             if (aim.HasValue) input.aimDirection = (aim.Value - self.corePosition).normalized;
             else if (d && d.aimType == AISkillDriver.AimType.MoveDirection && input.moveVector != Vector3.zero) input.aimDirection = input.moveVector;
             var press = d && d.buttonPressType != AISkillDriver.ButtonPressType.Abstain
                 && (!d.activationRequiresTargetLoS || move.HasValue && HasLOS(move.Value))
                 && (!d.activationRequiresAimTargetLoS || aim.HasValue && HasLOS(aim.Value))
                 && (!d.activationRequiresAimConfirmation || aim.HasValue && Vector3.Angle(input.aimDirection, aim.Value - self.corePosition) < 10);
-            if (press && d.buttonPressType == AISkillDriver.ButtonPressType.TapContinuous) press = tap = !tap;
             input.skill1.PushState(press && d.skillSlot == SkillSlot.Primary);
             input.skill2.PushState(press && d.skillSlot == SkillSlot.Secondary);
             input.skill3.PushState(press && d.skillSlot == SkillSlot.Utility);
@@ -169,7 +155,9 @@ namespace RoR2
             for (var n = 0; n < bulletCount; n++)
             {
                 var spread = UnityEngine.Random.Range(minSpread, maxSpread);
-                var direction = Quaternion.AngleAxis(UnityEngine.Random.Range(0f, 360f), aimVector) * (Quaternion.AngleAxis(spread, Vector3.Cross(aimVector, Vector3.up).sqrMagnitude > 1e-6f ? Vector3.Cross(aimVector, Vector3.up) : Vector3.right) * aimVector);
+                var axis = Vector3.Cross(aimVector, Vector3.up);
+                if (axis.sqrMagnitude < 1e-6f) axis = Vector3.right;
+                var direction = Quaternion.AngleAxis(UnityEngine.Random.Range(0f, 360f), aimVector) * (Quaternion.AngleAxis(spread, axis) * aimVector);
                 foreach (var hit in Physics.RaycastAll(new Ray(origin, direction), maxDistance, LayerIndex.world.mask | LayerIndex.entityPrecise.mask))
                 {
                     if (hit.collider.gameObject.layer == LayerIndex.world.intVal) break;

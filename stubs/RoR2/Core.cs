@@ -106,10 +106,9 @@ namespace RoR2
         public static event Action<DamageReport> onCharacterDeathGlobal, onServerDamageDealt;
         internal static void ServerDamageDealt(DamageReport report) => onServerDamageDealt?.Invoke(report);
         internal static void CharacterDeath(DamageReport report) => onCharacterDeathGlobal?.Invoke(report);
-        /// <summary>On-hit item effects; the stand-in's items have none, so a hit only counts.</summary>
-        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) => hitsOnEnemies++;
-        public void OnHitAll(DamageInfo damageInfo, GameObject hitObject) => hits++;
-        public int hitsOnEnemies, hits;
+        /// <summary>On-hit item effects; the stand-in's items have none.</summary>
+        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) { }
+        public void OnHitAll(DamageInfo damageInfo, GameObject hitObject) { }
     }
 
     public static class Language

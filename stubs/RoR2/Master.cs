@@ -91,12 +91,11 @@ namespace RoR2
         public void SetOwner(CharacterMaster owner) => ownerMaster = owner;
     }
 
-    /// <summary>A player's master: each frame it hands the player's buttons and movement to the body.</summary>
+    /// <summary>A player's master: each frame it hands the player's buttons to the body.</summary>
     [DefaultExecutionOrder(-10000)]
     public sealed class PlayerCharacterMasterController : MonoBehaviour
     {
         readonly bool[] pressed = new bool[4];
-        public Vector3 moveInput;
         /// <summary>Holds the skill's button down for the next frame.</summary>
         public void Press(SkillSlot slot) => pressed[(int)slot] = true;
 
@@ -105,7 +104,6 @@ namespace RoR2
             var body = GetComponent<CharacterMaster>().GetBody();
             if (!body) return;
             var input = body.inputBank;
-            input.moveVector = moveInput;
             input.skill1.PushState(pressed[0]); input.skill2.PushState(pressed[1]);
             input.skill3.PushState(pressed[2]); input.skill4.PushState(pressed[3]);
             Array.Clear(pressed, 0, 4);

@@ -40,7 +40,6 @@ namespace RoR2
         public static Run instance { get; private set; }
         public static event Action<Run> onRunStartGlobal, onRunDestroyGlobal;
         public CharacterMaster player { get; private set; }
-        public int stageClearCount;
         HashSet<GameObject> before;
 
         void Awake() => instance = this;
@@ -93,7 +92,6 @@ namespace RoR2
         public void AdvanceStage()
         {
             Stage.instance.Complete();
-            stageClearCount++;
             Loop.UnloadScene();
             BeginStage();
         }
@@ -119,8 +117,7 @@ namespace RoR2
     {
         static Dictionary<string, UnityEngine.Object> assets;
         internal static bool catalogsBuilt;
-        public static MasterCatalogEntry[] masters = Array.Empty<MasterCatalogEntry>();
-        public struct MasterCatalogEntry { public GameObject prefab; }
+        public static GameObject[] masters = Array.Empty<GameObject>();
         public static SurvivorDef[] survivors = Array.Empty<SurvivorDef>();
         public static BuffDef[] buffs = Array.Empty<BuffDef>();
         public static SkillDef[] skills = Array.Empty<SkillDef>();
@@ -140,8 +137,7 @@ namespace RoR2
             ItemCatalog.defs = Items();
             for (var i = 0; i < ItemCatalog.defs.Length; i++) ItemCatalog.defs[i].itemIndex = (ItemIndex)i;
             BodyCatalog.bodies = new[] { "CommandoBody", "BeetleBody" }.Select(n => (GameObject)assets[Base(n) + ".prefab"]).Concat(ContentAddition.bodies).ToArray();
-            masters = new[] { "CommandoMonsterMaster", "BeetleMaster" }.Select(n => (GameObject)assets[Base(n) + ".prefab"]).Concat(ContentAddition.masters)
-                .Select(p => new MasterCatalogEntry { prefab = p }).ToArray();
+            masters = new[] { "CommandoMonsterMaster", "BeetleMaster" }.Select(n => (GameObject)assets[Base(n) + ".prefab"]).Concat(ContentAddition.masters).ToArray();
             survivors = new[] { (SurvivorDef)assets["RoR2/Base/Commando/Commando.asset"] }.Concat(ContentAddition.survivors).ToArray();
             for (var i = 0; i < survivors.Length; i++) survivors[i].survivorIndex = (SurvivorIndex)i;
             buffs = ContentAddition.buffs.ToArray();
