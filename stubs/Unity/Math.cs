@@ -141,14 +141,6 @@ namespace UnityEngine
                     for (var k = 0; k < 4; k++) r[i * 4 + j] += a[i, k] * b[k, j];
             return new(r);
         }
-        public Vector3 MultiplyPoint3x4(Vector3 p) => new(
-            this[0, 0] * p.x + this[0, 1] * p.y + this[0, 2] * p.z + this[0, 3],
-            this[1, 0] * p.x + this[1, 1] * p.y + this[1, 2] * p.z + this[1, 3],
-            this[2, 0] * p.x + this[2, 1] * p.y + this[2, 2] * p.z + this[2, 3]);
-        public Vector3 MultiplyVector(Vector3 v) => new(
-            this[0, 0] * v.x + this[0, 1] * v.y + this[0, 2] * v.z,
-            this[1, 0] * v.x + this[1, 1] * v.y + this[1, 2] * v.z,
-            this[2, 0] * v.x + this[2, 1] * v.y + this[2, 2] * v.z);
         public Matrix4x4 inverse
         {
             get

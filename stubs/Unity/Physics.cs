@@ -89,12 +89,7 @@ namespace UnityEngine
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask)
         {
-            hit = default;
-            hit.distance = float.MaxValue;
-            var ray = new Ray(origin, direction);
-            foreach (var c in Colliders(layerMask, QueryTriggerInteraction.Ignore))
-                if (c.Cast(ray, out var distance, out var normal) && distance <= maxDistance && distance < hit.distance)
-                    hit = new RaycastHit { collider = c, distance = distance, normal = normal, point = ray.GetPoint(distance) };
+            hit = RaycastAll(new Ray(origin, direction), maxDistance, layerMask).FirstOrDefault();
             return hit.collider;
         }
 
