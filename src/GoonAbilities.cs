@@ -53,7 +53,7 @@ public abstract class GoonAbilityState : BaseState
 		base.FixedUpdate();
 		if (isAuthority && fixedAge >= duration) outer.SetNextStateToMain();
 	}
-	public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Skill;
+	public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.PrioritySkill;
 	protected void Shoot(float coefficient)
 	{
 		GoonTargeting.CanAttack(characterBody, true);
@@ -120,7 +120,7 @@ public sealed class WatchYourStep : GoonAbilityState
 /// <summary>Paulie: pays Tony $1 to $100, smaller amounts more often.</summary>
 public sealed class OnThePayroll : GoonAbilityState
 {
-	internal static uint Payout(float roll) => 1u + (uint)(99f * roll * roll);
+	internal static uint Payout(float roll) => 1u + (uint)(99f * roll * roll + 0.5f);
 	internal override bool CanUse(CharacterBody body) => SopranoCrew.Owner(body);
 	public override void OnEnter()
 	{

@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
+using EntityStates;
 using RoR2;
 using RoR2.CharacterAI;
 using UnityEngine;
@@ -154,29 +157,64 @@ public sealed class CrewTests : RunTest
 	}
 
 	[Fact]
-	public void GoonsUseTheirAbilities()
+	public void GoonsUseBothAbilitiesInFullOnAnEnemyBesideThem()
 	{
 		var run = Game.Start("1000");
-		Loop.Run(1);
-		var crew = Crew(run);
-		var silvio = crew[1].GetBody().skillLocator.secondary;
-		Loop.Run(1);
-		Assert.Equal(1, silvio.stock);
-		var enemy = Game.Tough(Game.Enemy(new Vector3(0, 0, 12)));
-		var paulie = Body(crew[0]);
-		paulie.healthComponent.health = paulie.healthComponent.fullHealth / 2;
-		bool slowed = false, cannon = false;
-		for (var i = 0; i < 100; i++)
+		var crew = Crew(run).Select(Body).ToArray();
+		var enemy = Game.Tough(Game.Enemy(new Vector3(3, 0, 15)));
+		var chris = crew[2].healthComponent;
+		chris.health = 0.4f * chris.fullHealth;
+		var hits = new List<(CharacterBody by, EntityState state, float damage, bool cannon)>();
+		void Hit(DamageReport r)
+		{
+			if (r.victimBody == enemy && !r.damageInfo.crit)
+				hits.Add((r.attackerBody, EntityStateMachine.FindByCustomName(r.attackerBody.gameObject, "Weapon").state, r.damageDealt, r.attackerBody.HasBuff(SopranoCombat.LooseCannonBuff)));
+		}
+		var payouts = new List<uint>(); var heals = new List<float>();
+		var (money, health, slowed) = (run.player.money, chris.health, false);
+		GlobalEventManager.onServerDamageDealt += Hit;
+		for (var i = 0; i < 12 * 60; i++)
 		{
 			Loop.Frame();
-			slowed |= enemy.HasBuff(SopranoCombat.GoonSlow) && enemy.moveSpeed < 0.5f * enemy.baseMoveSpeed;
-			cannon |= Body(crew[2]).HasBuff(SopranoCombat.LooseCannonBuff);
+			if (run.player.money != money) payouts.Add(run.player.money - money);
+			if (chris.health - health > 0.01f * chris.fullHealth) heals.Add((float)Math.Round((chris.health - health) / chris.fullHealth, 3));
+			(money, health) = (run.player.money, chris.health);
+			if (enemy.HasBuff(SopranoCombat.GoonSlow)) Assert.Equal(0.4f, enemy.moveSpeed / enemy.baseMoveSpeed, 3);
+			slowed |= enemy.HasBuff(SopranoCombat.GoonSlow);
 		}
-		Assert.True(slowed && cannon);
-		Assert.InRange(run.player.money, 1u, 100u);
-		Assert.Equal(0, silvio.stock);
-		Assert.True(paulie.healthComponent.health > 0.6f * paulie.healthComponent.fullHealth);
-		Assert.True(enemy.healthComponent.health < enemy.healthComponent.fullHealth - 6 * Game.Player.damage);
+		GlobalEventManager.onServerDamageDealt -= Hit;
+		Assert.True(slowed);
+		Assert.Contains(hits, h => h.by == crew[0] && h.state is WatchYourStep);
+		Assert.NotEmpty(payouts);
+		Assert.All(payouts, p => Assert.InRange(p, 1u, 100u));
+		Assert.Equal(6, heals.Count(h => h == 0.03f));
+		Assert.Contains(0.1f, heals);
+		var bursts = hits.Where(h => h.state is TriggerHappy).GroupBy(h => h.state).ToArray();
+		Assert.NotEmpty(bursts);
+		Assert.All(bursts, b => Assert.Equal(6, b.Count()));
+		var pistol = hits.Where(h => h.by == crew[2] && h.state is WasteManagement).ToArray();
+		var plain = pistol.Where(h => !h.cannon).Select(h => h.damage).Distinct().Single();
+		Assert.Contains(pistol, h => h.cannon);
+		Assert.All(pistol.Where(h => h.cannon), h => Assert.Equal(1.5f * plain, h.damage, 3));
+	}
+
+	[Fact]
+	public void GoonsAttackOnlyHostilesInRangeAndSight()
+	{
+		var run = Game.Start("1000");
+		var paulie = Body(Crew(run)[0]);
+		var ai = paulie.master.GetComponent<BaseAI>();
+		var at = paulie.footPosition;
+		bool Attacks(CharacterBody target)
+		{
+			ai.currentEnemy.gameObject = target.gameObject;
+			return GoonTargeting.CanAttack(paulie, false);
+		}
+		Assert.True(Attacks(Game.Enemy(at + new Vector3(0, 0, 20))));
+		Assert.False(Attacks(Game.Enemy(at + new Vector3(0, 0, 85))));
+		Assert.False(Attacks(Game.Summon("BeetleMaster", at + new Vector3(0, 0, 20), TeamIndex.Player)));
+		Game.Wall(at + new Vector3(0, 1, 10), new Vector3(4, 4, 0.5f));
+		Assert.False(Attacks(Game.Enemy(at + new Vector3(0, 0, 20))));
 	}
 
 	[Fact]

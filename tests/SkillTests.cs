@@ -60,7 +60,7 @@ public sealed class SkillTests : RunTest
 		var before = Game.Player.maxHealth;
 		player.inventory.GiveItemPermanent(ItemCatalog.FindItemIndex("ScrapRed"));
 		Loop.Frame();
-		Assert.Equal(before + RarityBonus.For(2).Health, Game.Player.maxHealth, 2);
+		Assert.Equal(before + 60, Game.Player.maxHealth, 2);
 	}
 
 	[Fact]
@@ -103,11 +103,17 @@ public sealed class SkillTests : RunTest
 		Game.Start("0000");
 		var hidden = Game.Enemy(Ahead);
 		var wide = Game.Enemy(new Vector3(5, 0, 5));
-		var far = Game.Enemy(new Vector3(0, 0, 130));
 		Game.Wall(new Vector3(0, 1, 5), new Vector3(2, 3, 0.5f));
 		Game.Aim(hidden.corePosition);
 		Game.Press(SkillSlot.Secondary);
-		Assert.All(new[] { hidden, wide, far }, e => Assert.Equal(0, e.GetBuffCount(SopranoCombat.CalledMark)));
+		Assert.All(new[] { hidden, wide }, e => Assert.Equal(0, e.GetBuffCount(SopranoCombat.CalledMark)));
+		var far = Game.Enemy(new Vector3(-60, 0, 115));
+		var near = Game.Enemy(new Vector3(-16.7f, 0, 36.4f));
+		Loop.Run(0.5f);
+		Game.Aim(far.corePosition);
+		Game.Press(SkillSlot.Secondary);
+		Assert.Equal(0, far.GetBuffCount(SopranoCombat.CalledMark));
+		Assert.Equal(1, near.GetBuffCount(SopranoCombat.CalledMark));
 	}
 
 	[Fact]

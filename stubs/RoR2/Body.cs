@@ -213,9 +213,9 @@ namespace RoR2
         public struct ButtonState
         {
             public bool down;
-            bool wasDown;
-            public bool justPressed => down && !wasDown;
-            public void PushState(bool newState) { wasDown = down; down = newState; }
+            /// <summary>A held press starts a must-key-press skill once; letting go renews it.</summary>
+            public bool pressUsed;
+            public void PushState(bool newState) { down = newState; pressUsed &= newState; }
         }
         public ButtonState skill1, skill2, skill3, skill4;
         public Vector3 moveVector, aimDirection = Vector3.forward;

@@ -247,12 +247,13 @@ namespace EntityStates
             if (!input) return;
             if (characterMotor) characterMotor.moveDirection = input.moveVector;
             if (!slots) return;
-            Use(slots.primary, input.skill1); Use(slots.secondary, input.skill2);
-            Use(slots.utility, input.skill3); Use(slots.special, input.skill4);
+            Use(slots.primary, ref input.skill1); Use(slots.secondary, ref input.skill2);
+            Use(slots.utility, ref input.skill3); Use(slots.special, ref input.skill4);
         }
-        static void Use(RoR2.GenericSkill skill, RoR2.InputBankTest.ButtonState button)
+        static void Use(RoR2.GenericSkill skill, ref RoR2.InputBankTest.ButtonState button)
         {
-            if (skill && (skill.mustKeyPress ? button.justPressed : button.down)) skill.ExecuteIfReady();
+            if (!skill || !button.down || skill.mustKeyPress && button.pressUsed) return;
+            if (skill.ExecuteIfReady() && skill.mustKeyPress) button.pressUsed = true;
         }
     }
 

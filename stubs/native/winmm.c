@@ -162,12 +162,3 @@ uint64_t standin_frames_received(void)
 	pthread_mutex_unlock(&lock);
 	return frames;
 }
-
-int standin_open_devices(void)
-{
-	pthread_mutex_lock(&lock);
-	int count = 0;
-	for (Device *d = devices; d; d = d->next) count++;
-	pthread_mutex_unlock(&lock);
-	return count;
-}
