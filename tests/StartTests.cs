@@ -71,6 +71,13 @@ public sealed class StartTests : RunTest
 		var infos = model.GetComponent<CharacterModel>().baseRendererInfos;
 		Assert.Equal(new[] { "TonyMesh_0", "TonyPistol_l", "TonyPistol_r" }, infos.Select(i => i.renderer.name));
 		Assert.All(model.GetComponentsInChildren<Renderer>(true).Except(infos.Select(i => i.renderer)), r => Assert.False(r.isVisible));
+		var mesh = ((SkinnedMeshRenderer)infos[0].renderer).sharedMesh;
+		for (var i = 0; i < mesh.triangles.Length; i += 3)
+		{
+			var (a, b, c) = (mesh.triangles[i], mesh.triangles[i + 1], mesh.triangles[i + 2]);
+			var face = Vector3.Cross(mesh.vertices[b] - mesh.vertices[a], mesh.vertices[c] - mesh.vertices[a]);
+			Assert.True(Vector3.Dot(face, mesh.normals[a] + mesh.normals[b] + mesh.normals[c]) > 0);
+		}
 		var skins = model.GetComponent<ModelSkinController>();
 		Assert.Equal("TonySoprano_Default", skins.skins[skins.currentSkinIndex].name);
 		var native = model.GetComponentsInChildren<Transform>().Single(t => t.name == "upper_arm.l");

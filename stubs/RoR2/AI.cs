@@ -11,7 +11,7 @@ namespace RoR2.CharacterAI
     public sealed class AISkillDriver : MonoBehaviour
     {
         public enum TargetType { CurrentEnemy, CurrentLeader }
-        public enum AimType { None, MoveDirection, AtMoveTarget }
+        public enum AimType { None, MoveDirection, AtMoveTarget, AtCurrentEnemy }
         public enum MovementType { Stop, ChaseMoveTarget }
         public enum ButtonPressType { Hold, Abstain }
         public string customName;
@@ -96,7 +96,12 @@ namespace RoR2.CharacterAI
         }
 
         Target MoveTarget(AISkillDriver d) => d.moveTargetType == AISkillDriver.TargetType.CurrentLeader ? leader : currentEnemy;
-        Target AimTarget(AISkillDriver d) => d.aimType == AISkillDriver.AimType.AtMoveTarget ? MoveTarget(d) : null;
+        Target AimTarget(AISkillDriver d) => d.aimType switch
+        {
+            AISkillDriver.AimType.AtMoveTarget => MoveTarget(d),
+            AISkillDriver.AimType.AtCurrentEnemy => currentEnemy,
+            _ => null
+        };
 
         /// <summary>In order: a ready skill, the times selected, the health fraction, an aim target, the distance (none counts as infinite), line of sight.</summary>
         bool Selectable(AISkillDriver d, CharacterBody self)
