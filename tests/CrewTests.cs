@@ -42,8 +42,11 @@ public sealed class CrewTests : RunTest
 		Assert.Equal("[Chat] Tony Soprano: crew following.", Debug.Lines.Last());
 		Loop.Run(8);
 		Assert.All(crew, m => Assert.True(Distance(Body(m), Game.Player) < 8));
-		for (var i = 0; i < 120; i++, Loop.Frame())
+		for (var i = 0; i < 120; i++)
+		{
+			Loop.Frame();
 			Assert.All(crew, m => Assert.InRange(Vector3.Angle(Body(m).inputBank.aimDirection, enemy.corePosition - Body(m).corePosition), 0, 10));
+		}
 	}
 
 	[Fact]
