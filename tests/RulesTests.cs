@@ -179,14 +179,14 @@ public class CrewLedgerTests
     [InlineData(false, false, true, 9, 9, 5, 2)]
     [InlineData(false, false, false, 0, 0, 0, -1)]
     public void CopiesGoToTheEligibleRoleWithFewestItems(bool utility, bool healing, bool damage, int paulie, int silvio, int christopher, int role)
-        => Assert.Equal(role, ReworkBalance.ChooseRole(utility, healing, damage, paulie, silvio, christopher));
+        => Assert.Equal(role, Balance.ChooseRole(utility, healing, damage, paulie, silvio, christopher));
 
     [Fact]
     public void ScrapRarityAndInheritanceFollowTheirThresholds()
     {
-        Assert.Equal(new[] { 0, 1, 1, 2, 3 }, new[] { 0.79f, 0.8f, 0.95f, 0.96f, 0.99f }.Select(ReworkBalance.ScrapRarity));
-        Assert.Equal(10f, ReworkBalance.Inherit(130, 100));
-        Assert.Equal(0f, ReworkBalance.Inherit(90, 100));
+        Assert.Equal(new[] { 0, 1, 1, 2, 3 }, new[] { 0.79f, 0.8f, 0.95f, 0.96f, 0.99f }.Select(Balance.ScrapRarity));
+        Assert.Equal(10f, Balance.Inherit(130, 100));
+        Assert.Equal(0f, Balance.Inherit(90, 100));
     }
 
     [Fact]
